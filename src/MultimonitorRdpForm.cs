@@ -25,6 +25,8 @@ public class MultimonitorRdpForm : Form
     
     // Interruptor de concurrencia para evitar cerrar el sistema por transiciones de modo
     private bool _isSwitchingMode = false;
+    // La desconexión que provoca SoftReconnect no termina la sesión
+    private bool _isReconnecting = false;
     
     // WPF AppBar Overlay State (Thread-affine)
     private TelsaRoRdpAppBarWindow? _wpfBarWindow;
@@ -212,11 +214,10 @@ public class MultimonitorRdpForm : Form
             _rdpClient.OnDisconnected += (sender, ev) =>
             {
                 Console.WriteLine($"[telsaro::rdp] Desconectado Multimonitor (Razón: {ev.discReason})");
-                if (!this.IsDisposed)
+                if (!this.IsDisposed && !_isReconnecting)
                 {
-                    // Disconnects caused by SoftReconnect also reach this handler, so reconnecting
-                    // from the toolbar or IPC ends the process here before the delayed Connect
-                    // runs.
+                    // Disconnects caused by SoftReconnect are skipped through _isReconnecting, so
+                    // the delayed Connect can run; any other disconnect ends the process.
                     try { this.Invoke(new Action(CleanupAndExit)); } catch { }
                 }
             };
@@ -333,6 +334,7 @@ public class MultimonitorRdpForm : Form
     private void SoftReconnect()
     {
         if (_rdpClient == null || this.IsDisposed) return;
+        _isReconnecting = true;
         try
         {
             _rdpClient.Disconnect();
@@ -345,6 +347,7 @@ public class MultimonitorRdpForm : Form
         t.Tick += (s, ev) => {
             t.Stop();
             t.Dispose();
+            _isReconnecting = false;
             if (!this.IsDisposed && _rdpClient != null)
             {
                 try
