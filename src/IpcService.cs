@@ -140,4 +140,19 @@ namespace TelsaRo.RdpSidecar
             Stop();
         }
     }
+
+    internal static class StreamReaderExtensions
+    {
+        /// <summary>
+        /// net48's StreamReader has no ReadLineAsync(CancellationToken): this one ends with
+        /// OperationCanceledException when the token is cancelled, even while the read waits.
+        /// </summary>
+        public static async Task<string?> ReadLineAsync(this System.IO.StreamReader reader, CancellationToken token)
+        {
+            var read = reader.ReadLineAsync();
+            await Task.WhenAny(read, Task.Delay(Timeout.Infinite, token));
+            token.ThrowIfCancellationRequested();
+            return await read;
+        }
+    }
 }

@@ -1,7 +1,192 @@
+using System;
+using System.Text.Json;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Interop;
+using System.Windows.Threading;
 
 namespace TelsaRo.RdpSidecar;
+
+/// <summary>
+/// Ventana de una sola sesión (Tab, Window o Fullscreen) que App abre en todo modo salvo
+/// multimonitor: la barra arriba y el control RDP debajo. Cerrarla termina la aplicación.
+/// </summary>
+public class MainWindow : Window
+{
+    private readonly SidecarOptions _options;
+    private readonly IpcService _ipcService;
+    private readonly TelsaRoRdpAppBar _appBar = new TelsaRoRdpAppBar();
+    private readonly AxMSTSCLib.AxMsRdpClient9NotSafeForScripting _rdpClient = new AxMSTSCLib.AxMsRdpClient9NotSafeForScripting();
+
+    // Cambio a multimonitor: se relanza otro proceso, sin SESSION_CLOSED
+    private bool _isSwitchingMode = false;
+    // La desconexión de SoftReconnect no cierra la ventana
+    private bool _isReconnecting = false;
+
+    public MainWindow(SidecarOptions options)
+    {
+        _options = options;
+        _ipcService = new IpcService(_options.ConnectionId);
+
+        this.Title = "Conexión: " + _options.Name;
+        this.WindowStyle = WindowStyle.None;
+
+        var panel = new DockPanel();
+        DockPanel.SetDock(_appBar, Dock.Top);
+        panel.Children.Add(_appBar);
+        panel.Children.Add(new System.Windows.Forms.Integration.WindowsFormsHost { Child = _rdpClient });
+        this.Content = panel;
+
+        _appBar.SetTitle(_options.Name, _options.Host);
+        _appBar.SetKeyboardHookState(_options.KeyboardHook != false);
+        _appBar.OnModeChanged += ApplyVisualMode;
+        _appBar.OnKeyboardHookChanged += ApplyKeyboardHook;
+        _appBar.OnReconnectClicked += SoftReconnect;
+        _appBar.OnMinimizeClicked += () => this.WindowState = WindowState.Minimized;
+        _appBar.OnCloseClicked += Close;
+
+        if (_options.W > 0 && _options.H > 0)
+        {
+            this.WindowStartupLocation = WindowStartupLocation.Manual;
+            this.Left = _options.X;
+            this.Top = _options.Y;
+            this.Width = _options.W;
+            this.Height = _options.H;
+        }
+        ApplyVisualMode(ParseMode(_options.Mode));
+
+        _rdpClient.OnConnected += (sender, ev) =>
+        {
+            Console.WriteLine($"[telsaro::rdp] Conexión establecida con {_options.Host}:{_options.Port}");
+        };
+        _rdpClient.OnDisconnected += (sender, ev) =>
+        {
+            Console.WriteLine($"[telsaro::rdp] Desconectado (Razón: {ev.discReason})");
+            // Once the window is closed (IsVisible false), its own disconnect closes nothing.
+            if (!_isReconnecting && IsVisible) Dispatcher.BeginInvoke(new Action(Close));
+        };
+        _rdpClient.OnFatalError += (sender, ev) =>
+        {
+            Console.WriteLine($"[telsaro::rdp] [ERROR] Fatal error: {ev.errorCode}");
+        };
+
+        // El control alojado ya existe cuando la ventana ha cargado
+        this.Loaded += (s, e) =>
+        {
+            RdpSessionConfigurator.ConfigureSession(_rdpClient, _options);
+            Console.WriteLine($"[telsaro::rdp] Conectando RDP a {_options.Host}:{_options.Port}...");
+            _rdpClient.Connect();
+        };
+
+        this.Closed += (s, e) =>
+        {
+            if (!_isSwitchingMode)
+            {
+                _ipcService.EmitEventToTauri("SESSION_CLOSED", new { wnd = _options.ConnectionId });
+            }
+            try { _ipcService.Dispose(); } catch { }
+            try { if (_rdpClient.Connected == 1) _rdpClient.Disconnect(); } catch { }
+        };
+
+        if (!string.IsNullOrEmpty(_options.PipeName))
+        {
+            _ipcService.CommandReceived += OnIpcCommand;
+            _ipcService.Start(_options.PipeName!);
+        }
+    }
+
+    /// <summary>
+    /// "window", "fullscreen", "multimonitor" or "multimon"; anything else is Tab.
+    /// </summary>
+    private static RdpVisualMode ParseMode(string? mode)
+    {
+        if (mode == "window") return RdpVisualMode.Window;
+        if (mode == "fullscreen") return RdpVisualMode.Fullscreen;
+        if (mode == "multimonitor" || mode == "multimon") return RdpVisualMode.Multimonitor;
+        return RdpVisualMode.Tab;
+    }
+
+    /// <summary>
+    /// Tab, Window and Fullscreen are applied in place; Multimonitor needs the other form, so the
+    /// app is asked to relaunch this session and the window closes.
+    /// </summary>
+    private void ApplyVisualMode(RdpVisualMode mode)
+    {
+        if (mode == RdpVisualMode.Multimonitor)
+        {
+            if (_isSwitchingMode) return;
+            _isSwitchingMode = true;
+            _ipcService.EmitEventToTauri("RELAUNCH_REQUIRED", new { mode = mode.ToString().ToLower() });
+            Close();
+            return;
+        }
+        _appBar.ApplyVisualMode(mode);
+        // Pestaña: ventana hija de la app principal, fuera de la barra de tareas
+        new WindowInteropHelper(this).Owner = mode == RdpVisualMode.Tab ? _options.ParentHwnd : IntPtr.Zero;
+        this.ShowInTaskbar = mode != RdpVisualMode.Tab;
+        this.Topmost = mode == RdpVisualMode.Fullscreen;
+        this.WindowState = mode == RdpVisualMode.Fullscreen ? WindowState.Maximized : WindowState.Normal;
+    }
+
+    private void ApplyKeyboardHook(bool captured)
+    {
+        try
+        {
+            _rdpClient.SecuredSettings2.KeyboardHookMode = captured ? 1 : 0;
+        }
+        catch { }
+        _ipcService.EmitEventToTauri("KEYBOARD_HOOK_CHANGED", new { enabled = captured });
+        _appBar.SetKeyboardHookState(captured);
+    }
+
+    private void SoftReconnect()
+    {
+        _isReconnecting = true;
+        try { _rdpClient.Disconnect(); } catch { }
+
+        // The same 1.5 s gap as MultimonitorRdpForm.SoftReconnect.
+        var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1500) };
+        t.Tick += (s, ev) =>
+        {
+            t.Stop();
+            _isReconnecting = false;
+            try { _rdpClient.Connect(); } catch { }
+        };
+        t.Start();
+    }
+
+    /// <summary>
+    /// Commands arrive on the IPC service's thread and run on the window's Dispatcher. Unknown or
+    /// malformed commands are ignored.
+    /// </summary>
+    private void OnIpcCommand(string json)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            var root = doc.RootElement;
+            switch ((root.GetProperty("cmd").GetString() ?? "").ToLower())
+            {
+                case "close":
+                case "disconnect":
+                    Dispatcher.Invoke(Close);
+                    break;
+                case "reconnect":
+                    Dispatcher.Invoke(SoftReconnect);
+                    break;
+                case "set_keyboard_hook":
+                    var enabled = root.GetProperty("enabled").GetBoolean();
+                    Dispatcher.Invoke(() => ApplyKeyboardHook(enabled));
+                    break;
+                case "set_mode":
+                    var mode = ParseMode(root.GetProperty("mode").GetString());
+                    Dispatcher.Invoke(() => ApplyVisualMode(mode));
+                    break;
+            }
+        }
+        catch { }
+    }
+}
 
 public static class RdpSessionConfigurator
 {
