@@ -150,7 +150,12 @@ namespace TelsaRo.RdpSidecar
         public static async Task<string?> ReadLineAsync(this System.IO.StreamReader reader, CancellationToken token)
         {
             var read = reader.ReadLineAsync();
-            await Task.WhenAny(read, Task.Delay(Timeout.Infinite, token));
+            var cancelled = new TaskCompletionSource<bool>();
+            // The registration is released after each line, so none pile up on a long connection.
+            using (token.Register(() => cancelled.TrySetResult(true)))
+            {
+                await Task.WhenAny(read, cancelled.Task);
+            }
             token.ThrowIfCancellationRequested();
             return await read;
         }
