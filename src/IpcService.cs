@@ -67,7 +67,9 @@ namespace TelsaRo.RdpSidecar
                         PipeOptions.Asynchronous
                     );
 
-                    await pipeServer.WaitForConnectionAsync(token);
+                    // A wait that ends without a client (stop or pipe error) releases its instance.
+                    try { await pipeServer.WaitForConnectionAsync(token); }
+                    catch { pipeServer.Dispose(); throw; }
 
                     // Each client is handled on its own task so the loop can return to accepting
                     // connections at once.
