@@ -148,7 +148,7 @@ public class MultimonitorRdpForm : Form
                     try
                     {
                         var advSettings7 = (IMsRdpClientAdvancedSettings7)_rdpClient.AdvancedSettings2;
-                        advSettings7.NetworkConnectionType = 2u; // Low-speed broadband
+                        advSettings7.NetworkConnectionType = RdpNetworkConnectionType.BroadbandLow;
                     }
                     catch { }
                 }
@@ -157,7 +157,7 @@ public class MultimonitorRdpForm : Form
                     try
                     {
                         var advSettings7 = (IMsRdpClientAdvancedSettings7)_rdpClient.AdvancedSettings2;
-                        advSettings7.NetworkConnectionType = 6u; // LAN / High Speed
+                        advSettings7.NetworkConnectionType = RdpNetworkConnectionType.LAN;
                     }
                     catch { }
                 }
