@@ -281,8 +281,8 @@ public class MultimonitorRdpForm : Form
                     _options.KeyboardHook,
                     onCloseClicked: () => this.BeginInvoke(new Action(CleanupAndExit)),
                     onReconnectClicked: () => this.BeginInvoke(new Action(SoftReconnect)),
-                    onModeChanged: (mode) => this.BeginInvoke(new Action<RdpVisualMode>((targetMode) => HandleModeSwitch(targetMode)), mode),
-                    onKeyboardHookChanged: (captured) => this.BeginInvoke(new Action<bool>((enabled) => ApplyKeyboardHook(enabled)), captured)
+                    onModeChanged: (mode) => this.BeginInvoke(new Action<RdpVisualMode>(HandleModeSwitch), mode),
+                    onKeyboardHookChanged: (captured) => this.BeginInvoke(new Action<bool>(ApplyKeyboardHook), captured)
                 );
                 _wpfBarWindow.Show();
                 // Dispatcher.Run keeps this STA thread alive to pump WPF messages. As a background
@@ -308,7 +308,7 @@ public class MultimonitorRdpForm : Form
                 // The keyboard hook mode may only take effect when a session is established. The
                 // IPC event and the toolbar state are updated whether or not this assignment
                 // succeeds.
-                _rdpClient.SecuredSettings2.KeyboardHookMode = (captured == true) ? 1 : 0;
+                _rdpClient.SecuredSettings2.KeyboardHookMode = captured ? 1 : 0;
             }
             catch { }
         }
