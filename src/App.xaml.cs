@@ -45,7 +45,6 @@ namespace TelsaRo.RdpSidecar
             if (Options.Mode == "multimonitor" || Options.Mode == "multimon")
             {
                 // El formulario multimonitor se ejecuta en un hilo STA propio con Application.Run() de WinForms.
-                var optionsSnapshot = Options;
                 // The form runs on its own thread with a WinForms message loop; when that loop
                 // ends the whole process exits with code 0, even after an error.
                 var staThread = new System.Threading.Thread(() =>
@@ -53,7 +52,7 @@ namespace TelsaRo.RdpSidecar
                     try
                     {
                         // Application.Run mantiene el bucle de mensajes hasta que se cierra el form
-                        System.Windows.Forms.Application.Run(new MultimonitorRdpForm(optionsSnapshot));
+                        System.Windows.Forms.Application.Run(new MultimonitorRdpForm(Options));
                     }
                     catch (System.Exception stEx)
                     {
